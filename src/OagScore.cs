@@ -33,6 +33,7 @@ public class OagScore : BaseUnityPlugin
     // 下一幀：評完排隊的角色，再各跑一次等候的回呼（元件還在才跑）
     void Update()
     {
+        if (Watchers.Count == 0 && !Scores.ContainsValue(null)) return;    // 閒置的幀不配置記憶體
         foreach (var c in Scores.Where(p => p.Value == null).Select(p => p.Key).ToList())
             Scores[c] = Score(c);
         var due = Watchers.ToList();
