@@ -44,6 +44,12 @@ Board("按切換鈕", co);
 toggle.GetComponent<Button>().onClick.Invoke();
 Board("再按一次", co);
 
+hero.Classes.Add(novice[2]);                            // 學了新職業再開視窗：照新的來源重評
+win = new GameObject("ClassGoalWindow", typeof(RectTransform)).AddComponent<ClassGoalWindowUI>();
+win.InitWindow(hero, veteran, novice);
+host.SendMessage("Update");
+Goal("學會學徒後重開視窗");
+
 win = new GameObject("ClassGoalWindow", typeof(RectTransform)).AddComponent<ClassGoalWindowUI>();
 win.InitWindow(stranger, veteran, novice);
 co = new GameObject("AdventurerOverview", typeof(RectTransform)).AddComponent<AdventurerOverviewCO>();

@@ -19,6 +19,7 @@ public class OagScore : BaseUnityPlugin
     static ConfigEntry<bool> On;                  // Unity 已有 enabled，另取名
     static JObject Table;                         // OagScore.json：職業、來源權重、文字
     static readonly Dictionary<Character, JObject> Scores = new Dictionary<Character, JObject>();   // null = 待評
+    static readonly Dictionary<Character, string> Seen = new Dictionary<Character, string>();       // 評分時的來源
     static readonly List<(Component owner, Action run)> Watchers = new List<(Component, Action)>();
 
     void Awake()
@@ -59,10 +60,16 @@ public class OagScore : BaseUnityPlugin
         return t;
     }
 
-    /// 角色的評估；尚未評過就排入佇列、回傳 null
+    // 評分讀到的一切：主職業、特質、已學職業、成就與星數
+    static string Sources(Character c) => F<string>(F<object>(c, "CharacterClass"), "ID") + string.Concat(
+        new[] { "Traits", "Classes", "Achievements" }.Select(l => "/" + string.Join(",",
+            F<IEnumerable>(c, l).Cast<object>().Select(o => F<string>(o, "ID") + "*" + F<int>(o, "Stars")))));
+
+    /// 角色的評估；尚未評過或來源變了就排入佇列、回傳 null
     public static JObject Get(Character c)
     {
-        if (!Scores.TryGetValue(c, out var j)) Scores[c] = null;
+        string now = Sources(c);
+        if (!Scores.TryGetValue(c, out var j) || Seen[c] != now) { Scores[c] = j = null; Seen[c] = now; }
         return j;
     }
 

@@ -61,13 +61,19 @@ public class ScreenTests
     [Fact]
     public void WindowOpened_PendingThenBadgesAndRecommendedPreselected()
     {
-        var w = Open(Hero());
+        var hero = Hero();
+        var w = Open(hero);
         Assert.Equal("評估中……", Panel(w));
         Frame();
         Assert.Equal(new[] { "<color=#f2c94c>+8</color>", "<color=#eb5757>+9</color>", "<color=#56ccf2>+1</color>", null, null },
             Strips(w.VeteranClasses));
         Assert.Same(w.VeteranClasses[1], w.CurrentSelectedGoalUI);
         Assert.Equal("<b>狂戰士</b>  合計 +9\n勇敢 +3\n戰士 +2\n屠龍者 +4", Panel(w));
+
+        hero.Classes.Add(Novice[2]);            // 學了學徒再開視窗：照新的來源重評
+        w = Open(hero);
+        Frame();
+        Assert.Equal("<color=#56ccf2>+4</color>", Strips(w.VeteranClasses)[2]);
     }
 
     [Fact]
