@@ -82,27 +82,27 @@ static class ClassGoal
     public static void Decorate(ClassGoalWindowUI win)
     {
         if (!OagScore.Active()) return;
-        var cd = OagScore.Get(OagScore.F<Character>(win, "Character"));
-        if (cd == null)
+        var evaluation = OagScore.Get(OagScore.F<Character>(win, "Character"));
+        if (evaluation == null)
         {
             Panel(win, OagScore.L("pending"));
             OagScore.Watch(win, () => Decorate(win));
             return;
         }
-        if (preselectOnNextResult && cd["recommended"] != null) Preselect(win, cd["recommended"]);
+        if (preselectOnNextResult && evaluation["recommended"] != null) Preselect(win, evaluation["recommended"]);
 
-        var cards = cd["cards"] as JObject;
+        var cards = evaluation["cards"] as JObject;
         // 選取卡片的評估（未選取時看主職業）
         var sel = OagScore.F<ClassGoalUI>(win, "CurrentSelectedGoalUI");
         var cc = sel == null ? null : OagScore.F<object>(sel, "CharacterClass");
-        string id2 = cc == null ? (string)cd["primary"] : OagScore.F<string>(cc, "ID");
-        var jc2 = id2 == null || cards == null ? null : cards[id2];
-        var seen = new Dictionary<string, string>();        // 來源 id → 來源列文字
-        if (jc2 != null)
-            foreach (JToken v in jc2["via"])
+        string shownId = cc == null ? (string)evaluation["primary"] : OagScore.F<string>(cc, "ID");
+        var shown = shownId == null || cards == null ? null : cards[shownId];
+        var via = new Dictionary<string, string>();         // 來源 id → 來源列文字
+        if (shown != null)
+            foreach (JToken v in shown["via"])
             {
                 string vid = (string)v["id"];               // 同來源多項以空白串接
-                seen[vid] = seen.ContainsKey(vid) ? seen[vid] + " " + (string)v["text"] : (string)v["text"];
+                via[vid] = via.ContainsKey(vid) ? via[vid] + " " + (string)v["text"] : (string)v["text"];
             }
         foreach (var card in OagScore.F<IEnumerable>(win, "VeteranClasses"))
         {
@@ -118,11 +118,11 @@ static class ClassGoal
         {
             if (!((Component)card).gameObject.activeSelf) continue;
             string cid = OagScore.F<string>(OagScore.F<object>(card, "CharacterClass"), "ID");
-            Strip((Component)card, seen.ContainsKey(cid)
-                ? "<color=#8fd3ff>" + seen[cid] + "</color>" : null);
+            Strip((Component)card, via.ContainsKey(cid)
+                ? "<color=#8fd3ff>" + via[cid] + "</color>" : null);
         }
-        Panel(win, cd["status"].Type == JTokenType.String ? (string)cd["status"]
-            : jc2 != null ? (string)jc2["panel"] : OagScore.L("outsideEvaluation"));
+        Panel(win, evaluation["status"].Type == JTokenType.String ? (string)evaluation["status"]
+            : shown != null ? (string)shown["panel"] : OagScore.L("outsideEvaluation"));
     }
 
     static void Panel(ClassGoalWindowUI win, string text)
