@@ -68,10 +68,9 @@ static class ClassGoal
         preselectOnNextResult = false;
         if (recommended.Type != JTokenType.String
             || OagScore.F<ClassGoalUI>(win, "CurrentSelectedGoalUI") != null) return;
-        foreach (var card in OagScore.F<IEnumerable>(win, "VeteranClasses"))
+        foreach (Component card in OagScore.F<IEnumerable>(win, "VeteranClasses"))
         {
-            var go = (Component)card;
-            if (!go.gameObject.activeSelf || !OagScore.F<bool>(card, "Interactable")) continue;
+            if (!card.gameObject.activeSelf || !OagScore.F<bool>(card, "Interactable")) continue;
             if (OagScore.F<string>(OagScore.F<object>(card, "CharacterClass"), "ID")
                 != (string)recommended) continue;
             Traverse.Create(win).Method("OnSelectClassLearnUIButton", card).GetValue();
@@ -104,21 +103,21 @@ static class ClassGoal
                 string vid = (string)v["id"];               // 同來源多項以空白串接
                 via[vid] = via.ContainsKey(vid) ? via[vid] + " " + (string)v["text"] : (string)v["text"];
             }
-        foreach (var card in OagScore.F<IEnumerable>(win, "VeteranClasses"))
+        foreach (Component card in OagScore.F<IEnumerable>(win, "VeteranClasses"))
         {
-            if (!((Component)card).gameObject.activeSelf) continue;
+            if (!card.gameObject.activeSelf) continue;
             string cid = OagScore.F<string>(OagScore.F<object>(card, "CharacterClass"), "ID");
             var jcard = cards == null ? null : cards[cid];
             string strip = null;
             if (jcard != null && jcard["badge"].Type == JTokenType.String)
                 strip = "<color=" + (string)jcard["color"] + ">" + (string)jcard["badge"] + "</color>";
-            Strip((Component)card, strip);
+            Strip(card, strip);
         }
-        foreach (var card in OagScore.F<IEnumerable>(win, "NoviceClasses"))
+        foreach (Component card in OagScore.F<IEnumerable>(win, "NoviceClasses"))
         {
-            if (!((Component)card).gameObject.activeSelf) continue;
+            if (!card.gameObject.activeSelf) continue;
             string cid = OagScore.F<string>(OagScore.F<object>(card, "CharacterClass"), "ID");
-            Strip((Component)card, via.ContainsKey(cid)
+            Strip(card, via.ContainsKey(cid)
                 ? "<color=#8fd3ff>" + via[cid] + "</color>" : null);
         }
         Panel(win, evaluation["status"].Type == JTokenType.String ? (string)evaluation["status"]
@@ -128,8 +127,7 @@ static class ClassGoal
     static void Panel(ClassGoalWindowUI win, string text)
     {
         var host = OagScore.F<GameObject>(win, "PreviewLocation");
-        var label = OagScore.F<TextMeshProUGUI>(((IList)OagScore.F
-            <IEnumerable>(win, "VeteranClasses"))[0], "ClassLabelText");
+        var label = OagScore.F<TextMeshProUGUI>(OagScore.F<IList>(win, "VeteranClasses")[0], "ClassLabelText");
         Transform parent = host.transform.parent;
         while (parent != null && !(parent is RectTransform)) parent = parent.parent;
         if (parent == null) return;
