@@ -192,13 +192,13 @@ static class DetailBoard
         }
 
         toggle.SetAsLastSibling();
-        var bd = OagScore.Get(OagScore.F<Character>(co, "Character"));
-        bool hasBoard = bd != null && bd["status"].Type != JTokenType.String;
+        var evaluation = OagScore.Get(OagScore.F<Character>(co, "Character"));
+        bool hasBoard = evaluation != null && evaluation["status"].Type != JTokenType.String;
         toggle.gameObject.SetActive(hasBoard);
         if (!hasBoard)
         {
             ShowBoard(board, title, toggle, false);
-            if (bd == null)
+            if (evaluation == null)
                 OagScore.Watch(co, () => Apply(co));
             return;
         }
@@ -208,7 +208,7 @@ static class DetailBoard
         var lineUI = OagScore.F<GameObject>(co, "AchievementLineUIPrefab")
             .GetComponent<AchievementLineUI>();
         Draw(board, co, bio, OagScore.F<TextMeshProUGUI>(lineUI, "DescriptionText"),
-            bd["board"]);
+            evaluation["board"]);
     }
 
     /// 複製特質行當圖示（縮放到指定大小、置於左上），回傳原特質行的名稱文字
@@ -225,12 +225,12 @@ static class DetailBoard
         if (nameCopy != null) nameCopy.gameObject.SetActive(false);
 
         var rt = (RectTransform)go.transform;
-        var src2 = (RectTransform)src.transform;
+        var srcRt = (RectTransform)src.transform;
         float k = size / System.Math.Max(1f, System.Math.Max(
-            src2.rect.width, src2.rect.height));
+            srcRt.rect.width, srcRt.rect.height));
         rt.anchorMax = rt.anchorMin = new Vector2(0f, 1f);
         rt.pivot = new Vector2(0f, 1f);
-        rt.sizeDelta = src2.rect.size;
+        rt.sizeDelta = srcRt.rect.size;
         rt.localScale = new Vector3(k, k, 1f);
         rt.anchoredPosition = new Vector2(x, -y);
         return name != null ? name.text : "";           // 徽紋名稱作格子文字
@@ -285,9 +285,9 @@ static class DetailBoard
         int col = 0;
         Cell(content, style, OagScore.L("sourceRow"), pad + 4f, y, labelW - 4f,
             rowH, TextAlignmentOptions.MidlineLeft, size * 0.9f);
-        foreach (JToken col0 in bd["columns"])
+        foreach (JToken column in bd["columns"])
         {
-            string name = ((bool)col0["primary"] ? "<color=#a0700a>★</color>" : "") + (string)col0["name"];
+            string name = ((bool)column["primary"] ? "<color=#a0700a>★</color>" : "") + (string)column["name"];
             Cell(content, style, "<b>" + name + "</b>", pad + labelW + cellW * col++, y, cellW,
                 rowH, TextAlignmentOptions.Center, size * 0.95f);
         }
