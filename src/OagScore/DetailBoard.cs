@@ -179,15 +179,12 @@ static class DetailBoard
             label.fontSize = bio.fontSize * 0.85f;
             label.color = new Color(0.55f, 0.36f, 0.12f);
             label.raycastTarget = true;
-            var btn = label.gameObject.AddComponent<Button>();
-            Transform boardRef = board, toggleRef = toggle;
-            TMP_Text titleRef = title;
-            btn.onClick.AddListener(() =>
+            label.gameObject.AddComponent<Button>().onClick.AddListener(() =>
             {
-                bool showScore = !boardRef.gameObject.activeSelf;
+                bool showScore = !board.gameObject.activeSelf;
                 if (showScore) PreferAchievements.Remove(key);
                 else PreferAchievements.Add(key);
-                ShowBoard(boardRef, titleRef, toggleRef, showScore);
+                ShowBoard(board, title, toggle, showScore);
             });
         }
 
