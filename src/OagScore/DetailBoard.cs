@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Generic;
 using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using TMPro;
@@ -19,8 +21,7 @@ static class DetailBoard
 {
     static readonly Color Ink = new Color(0.30f, 0.22f, 0.14f, 1f);
     // 使用者在此面板按過切換、要看原成就的（以面板實例記）
-    static readonly System.Collections.Generic.HashSet<int> PreferAchievements =
-        new System.Collections.Generic.HashSet<int>();
+    static readonly HashSet<int> PreferAchievements = new HashSet<int>();
 
     /// 成就區標題：捲動區外、位置最高、帶本地化元件的文字（跳過切換鈕文字）
     static TMP_Text Title(Transform panel, Transform scroll)
@@ -251,8 +252,8 @@ static class DetailBoard
         float primW = size * 1.6f;
 
         // 特質 ID → 面板上的特質行
-        var traits = new System.Collections.Generic.Dictionary<string, Component>();
-        foreach (Component line in OagScore.F<System.Collections.IEnumerable>(co, "TraitUIs"))
+        var traits = new Dictionary<string, Component>();
+        foreach (Component line in OagScore.F<IEnumerable>(co, "TraitUIs"))
         {
             var t = OagScore.F<object>(line, "Trait");
             if (t != null && line.gameObject.activeSelf)
