@@ -300,8 +300,8 @@ static class DetailBoard
             var stars = row["stars"] as JArray;
             // 星星多時格子隨行數長高
             float badge = size * 1.1f;
-            float img = size * 3.7f;
-            int per = System.Math.Max(1, (int)((labelW - 8f) / img));    // 一列星星
+            float starW = size * 3.7f;
+            int per = System.Math.Max(1, (int)((labelW - 8f) / starW));    // 一列星星
             float height = rowMinH;
             if (stars != null && stars.Count > 0)
                 height = System.Math.Max(height, (float)System.Math.Ceiling(
@@ -328,7 +328,7 @@ static class DetailBoard
             {
                 for (int i = 0; i < stars.Count; i++)
                 {
-                    float bx = pad + 4f + i % per * img;
+                    float bx = pad + 4f + i % per * starW;
                     float by = y + (i / per) * rowH;
                     float cellH = stars.Count <= per ? height : rowH;
                     Cell(content, style, (string)stars[i], bx, by, size * 2.4f,
